@@ -39,6 +39,9 @@ namespace PortServices.Tests
             return CrcUtilities.CalculateCrc(Encoding.UTF8.GetBytes(escapedName)).ToString("x4");
         }
 
+        /// <summary>
+        /// Encodes into a new StringBuilder and hands back its text.
+        /// </summary>
         private static Status Encode(string cpuOrHeadName, string interfaceName, string ioSystemName, out string dnsName)
         {
             StringBuilder output = new StringBuilder();
