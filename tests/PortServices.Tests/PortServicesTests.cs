@@ -73,6 +73,8 @@ namespace PortServices.Tests
             string name;
             Assert.Equal(Status.NoError, PnNameConverter.DecodePnNameOfStation("plcxb1d0ed", out name));
             Assert.Equal("plc_1", name);
+            Assert.Equal(Status.NoError, PnNameConverter.DecodePnNameOfStation("plcxb1d0ed.if.profinetxaio-system" + Crc("profinetxaio-system"), out name));
+            Assert.Equal("plc_1.if.profinet io-system", name);
         }
 
         /// <summary>

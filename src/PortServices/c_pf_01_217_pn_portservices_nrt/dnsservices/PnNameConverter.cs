@@ -282,6 +282,18 @@ namespace dnsservices
                         idnCorrect = true;
                         // Cut off the crc at the end of the string
                         separatedNames[i] = separatedNames[i].Substring(0, separatedNames[i].Length-4);
+                        // An IO-system name behind it ends with its own crc: cut it off the last label
+                        int last = separatedNames.Length-1;
+                        for (int j = last; j > i; j--)
+                        {
+                            string ioSystemIdnName = string.Join(c_Dot, separatedNames, j, separatedNames.Length-j);
+                            if (separatedNames[last].Length >= 4 &&
+                                CalculateCrc(ioSystemIdnName.Substring(0, ioSystemIdnName.Length-4)) == ioSystemIdnName.Substring(ioSystemIdnName.Length-4))
+                            {
+                                separatedNames[last] = separatedNames[last].Substring(0, separatedNames[last].Length-4);
+                                break;
+                            }
+                        }
                         break;
                     }
                 }
