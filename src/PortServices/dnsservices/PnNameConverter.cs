@@ -176,10 +176,10 @@ namespace dnsservices
             string processedCpuNameIdn;
             try
             {
-                string[] greater63chars = processedCpuName.Split(c_Dot.ToCharArray());
-                if (greater63chars.Length > 0)
+                string[] processedCpuNameLabels = processedCpuName.Split(c_Dot.ToCharArray());
+                if (processedCpuNameLabels.Length > 0)
                 {
-                    mapper.GetAscii(greater63chars[greater63chars.Length-1]);
+                    mapper.GetAscii(processedCpuNameLabels[processedCpuNameLabels.Length-1]);
                 }
                 processedCpuNameIdn = mapper.GetAscii(processedCpuName);
             }
@@ -526,7 +526,7 @@ namespace dnsservices
                 escapingNeeded = true;
                 string emptyString;
                 s_DnsLabelEscapeTable.TryGetValue("", out emptyString);
-                buffer.Append('x');
+                buffer.Append(c_DnsLabelEscapeChar);
                 buffer.Append(emptyString);
             }
 
@@ -552,9 +552,9 @@ namespace dnsservices
                     }
                     else
                     {
-                        buffer.Append('x');
+                        buffer.Append(c_DnsLabelEscapeChar);
                         buffer.Append(escapedChar);
-                        if (escapedChar != 'x'.ToString())
+                        if (escapedChar != c_DnsLabelEscapeChar.ToString())
                         {
                             escapingNeeded = true;
                         }
@@ -583,7 +583,7 @@ namespace dnsservices
                         }
                         byte[] xbyte = new byte[4];
                         int unibyteWidth = s_Utf8Encoder.GetBytes(input, i, processChars, xbyte, 0);
-                        buffer.Append('x');   // Escape character
+                        buffer.Append(c_DnsLabelEscapeChar);   // Escape character
                         buffer.Append('h');   // special escaping
                         for (int j = 0; j < unibyteWidth; j++)
                         {
@@ -614,9 +614,6 @@ namespace dnsservices
             Initialize();
             ulong check = CrcUtilities.CalculateCrc(s_Utf8Encoder.GetBytes (input));
             return String.Format("{0:x4}", check);
-        }
-        static PnNameConverter()
-        {
         }
     }
 }
