@@ -20,7 +20,7 @@ namespace Siemens.Welrator.HwConfiguration.Basics.Utilities
 				throw new ArgumentNullException ("input");
 			}
 			UInt64 crc = 0;
-			for (int i = 0; i < (int) input.Length; i++)
+			for (int i = 0; i < input.Length; i++)
 			{
 				crc = (crc >> 8) ^ m_CrcTable[(crc & 0xFF) ^ (input[i])];
 			}
